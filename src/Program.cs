@@ -81,7 +81,7 @@ namespace VisualizaServicesCMD
             }
             catch (Exception Exec)
             {
-                Console.WriteLine("Error al intentar recuperar el cliente en la base! /n" + Exec.Message);
+                Console.WriteLine("Error al intentar recuperar el cliente en la base! \n" + Exec.Message);
 
                 using (StreamWriter escritor = new StreamWriter(rutaArchivo, true))
                 {
@@ -177,7 +177,7 @@ namespace VisualizaServicesCMD
                     catch (Exception Exec)
                     {
 
-                        Console.WriteLine("Error al intentar actualizar el estado del cliente! /n" + Exec.Message);
+                        Console.WriteLine("Error al intentar actualizar el estado del cliente! \n" + Exec.Message);
 
 
                         using (StreamWriter escritor = new StreamWriter(rutaArchivo, true))
