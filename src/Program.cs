@@ -24,9 +24,7 @@ namespace VisualizaServicesCMD
             ulong codcliente = 0;
 
             Assembly asm = Assembly.GetExecutingAssembly();
-            string CodigoQr = asm.Location;
-            string carpeta = CodigoQr;
-            carpeta = Path.GetDirectoryName(CodigoQr);
+            string carpeta = Path.GetDirectoryName(asm.Location);
 
             // Log.txt lives next to the executable, so the process needs write access to that
             // folder; each writer opens it in append mode.
@@ -218,9 +216,7 @@ namespace VisualizaServicesCMD
         public static string conex1()
         {
             Assembly asm = Assembly.GetExecutingAssembly();
-            string CodigoQr = asm.Location;
-            string carpeta = CodigoQr;
-            carpeta = Path.GetDirectoryName(CodigoQr);
+            string carpeta = Path.GetDirectoryName(asm.Location);
 
             FileInfo archivo = new FileInfo(carpeta + @"\Configuracion.xml");
             try
@@ -258,9 +254,7 @@ namespace VisualizaServicesCMD
         public void Conexiones()
         {
             Assembly asm = Assembly.GetExecutingAssembly();
-            string CodigoQr = asm.Location;
-            string carpeta = CodigoQr;
-            carpeta = Path.GetDirectoryName(CodigoQr);
+            string carpeta = Path.GetDirectoryName(asm.Location);
 
             FileInfo archivo = new FileInfo(carpeta + @"\Configuracion.xml");
             try
