@@ -32,12 +32,12 @@ namespace VisualizaServicesCMD
             // Every argument is parsed but only the last one that parses is kept; the first that
             // fails (negative, non-numeric, over ulong range) prints its error and ends the
             // program. With no arguments codcliente stays 0 and the query runs for client 0.
-            foreach (string eslabon in args)
+            foreach (string argumento in args)
             {
                 try
                 {
-                    codcliente = Convert.ToUInt64(eslabon);
-                    Console.WriteLine(eslabon);
+                    codcliente = Convert.ToUInt64(argumento);
+                    Console.WriteLine(argumento);
                 }
                 catch(Exception e)
                 {
