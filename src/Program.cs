@@ -17,7 +17,6 @@ namespace VisualizaServicesCMD
             Abd.Abd Cn = new Abd.Abd();
             SqlConnection Conn = new SqlConnection(); //Creamos un objeto para abrir la base de datos 
             VisualizaServices.Services VS = new VisualizaServices.Services();
-            Program pr = new Program();
             SqlDataAdapter adaptador;
             DataTable dtTable = new DataTable();
             
