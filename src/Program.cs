@@ -155,12 +155,12 @@ namespace VisualizaServicesCMD
                 if (statusResp == "success")
                 {
                     //ACTUALIZAMOS LOS ESTADOS
-                    string UpdProv = "";
+                    string Actualizar = "";
 
                     // The flag is set only after the service answers with status "success"; any
                     // other status is logged and the client stays unmarked, so a later run can
                     // send it again.
-                    UpdProv = string.Format
+                    Actualizar = string.Format
                     (
                         " -------- Actualiza cliente ----------------------- \n UPDATE CLIENTES SET VISUALIZA = 1 \n   where codempresa = {0} and   codcliente = {1} "
                         , 1, codcliente
@@ -168,7 +168,7 @@ namespace VisualizaServicesCMD
                     try
                     {
                         Cn.Abrir(ref Conn);
-                        SqlCommand cmd1 = new SqlCommand(UpdProv, Conn);
+                        SqlCommand cmd1 = new SqlCommand(Actualizar, Conn);
                         cmd1.ExecuteNonQuery();
                     }
                     catch (Exception Exec)
