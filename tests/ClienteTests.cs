@@ -34,8 +34,15 @@ public class ClienteTests
         using (SqlConnection conn = new SqlConnection(cadena))
         {
             conn.Open();
-            return Convert.ToInt64(new SqlCommand("select VISUALIZA from clientes where codempresa = 1 and codcliente = " + codcliente, conn).ExecuteScalar());
+            using (SqlDataReader lector = new SqlCommand("select codcliente, VISUALIZA from clientes where codempresa = 1", conn).ExecuteReader())
+            {
+                while (lector.Read())
+                {
+                    if (Convert.ToInt64(lector["codcliente"]) == codcliente) return Convert.ToInt64(lector["VISUALIZA"]);
+                }
+            }
         }
+        throw new InvalidOperationException("No client " + codcliente);
     }
 
     static string LogText() => File.Exists(LogTxt) ? File.ReadAllText(LogTxt) : "";
